@@ -5,6 +5,13 @@ using UnityEngine;
 
 public partial class EntityTracker : MonoBehaviour
 {
+    const string ContractsSoundPrefix = ModFolderName + "/Sounds/";
+
+    static class AudioResourceLoader
+    {
+        public static AudioClip ResourceAudioClip;
+    }
+
     /// <summary>
     /// Spawns the Moho/Eve bulk entity 6-18 km from the active vessel.
     /// Requires the vessel to be within 10 m of terrain.

@@ -4,8 +4,6 @@ using UnityEngine;
 
 public partial class EntityTracker : MonoBehaviour
 {
-    bool trackerVisible;
-
     void UpdateRakeEntity()
     {
         if (!rakeEntityActive || rakeEntityObject == null || rakeEntityBody == null)

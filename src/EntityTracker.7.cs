@@ -6,6 +6,15 @@ using System.Reflection;
 using UnityEngine;
 
 public partial class EntityTracker : MonoBehaviour {
+    const string ModName = "EntityTracker";
+    // The mod folder as a file URL, for the loaders' non-Windows branch.
+    static string ModPath {
+        get { return "file://" + Path.Combine(KSPUtil.ApplicationRootPath, "GameData", ModFolderName); }
+    }
+    readonly List<AudioSource> interplanetaryTrackAudios = new List<AudioSource>();
+    int interplanetaryTrackClipsLoaded;
+    bool interplanetarySoundLoaded;
+
     private void LoadSettings() {
         string path = Path.Combine(KSPUtil.ApplicationRootPath,
             "GameData", ModFolderName, "settings.cfg");
@@ -397,11 +406,11 @@ public partial class EntityTracker : MonoBehaviour {
 
             targetAudio.clip = www.GetAudioClip(false, false);
             if (isFootsteps) {
-                bulkFootstepsLoaded = true;
-                UpdateBulkFootsteps(false);
+                groundFootstepsLoaded = true;
+                UpdateGroundEntitySound();
             } else {
-                groundSoundLoaded = true;
-                UpdateGroundSound();
+                groundScreamLoaded = true;
+                UpdateGroundEntitySound();
             }
         }
     }
@@ -424,8 +433,8 @@ public partial class EntityTracker : MonoBehaviour {
 
             targetAudio.clip = www.GetAudioClip(false, false);
             // Only the bulk entity source has a loaded flag. Other targets just receive the clip.
-            if (ReferenceEquals(targetAudio, bulkEntityAudio))
-                bulkEntitySoundLoaded = true;
+            if (ReferenceEquals(targetAudio, bulkFootstepsAudio))
+                bulkFootstepsLoaded = true;
         }
     }
 
@@ -640,8 +649,7 @@ public partial class EntityTracker : MonoBehaviour {
             }
             // Sound state is refreshed after every load, so a clip that arrives mid-encounter is
             // heard immediately.
-            UpdateHumSound(entityDistance);
-            UpdateInterplanetaryTrackSound();
+            UpdateSound();
         }
     }
 
@@ -672,8 +680,7 @@ public partial class EntityTracker : MonoBehaviour {
 
             if (isChaseSound) {
                 eyeChaseAudio.clip = clip;
-                eyeSoundLoaded = true;
-                UpdateEyeSound();
+                eyeChaseSoundLoaded = true;
             } else {
                 eyeWarningAudio.clip = clip;
                 eyeWarningSoundLoaded = true;

@@ -1,5 +1,4 @@
 using KSP.UI.Screens;
-using FinePrint.Utilities;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -89,6 +88,10 @@ public partial class EntityTracker : MonoBehaviour
     private bool trackerVisible = true;
     private Rect panel = new Rect(18f, 120f, 275f, 145f);
     private Rect toolbarPanel = new Rect(18f, 285f, 250f, 320f);
+    private const string VisualFileName = "black-box.png";
+    private const string InterplanetaryVisualFileName = "red-box.png";
+    private Texture2D eyeRawTexture;
+    private Texture2D eyeBlinkRawTexture;
 
     private void ApplyDistantSoundForEncounter()
     {

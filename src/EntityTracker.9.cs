@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 
-[KSPAddon(KSPAddon.Startup.Flight, false)]
 public partial class EntityTracker : MonoBehaviour
 {
     private enum GroundVariant { Pilot, Scientist, Engineer, Tourist }

@@ -215,7 +215,7 @@ public partial class EntityTracker : MonoBehaviour
     bool groundEntityRetreating;
     float groundEntityWithdrawalTimer;
     float groundEntityChaseSurvivalTimer;
-    GroundVariant groundVariant = GroundVariant.StarfieldHuman;
+    GroundVariant groundVariant = GroundVariant.Pilot;
     Vector3d groundRoamDirection;
     float groundRoamDirectionTimer;
 
