@@ -63,7 +63,7 @@ public partial class EntityTracker : MonoBehaviour
         bulkEntityBoneAnimation.Configure(bulkEntityObject);
         bulkFootstepsAudio = ConfigureGroundAudioSource(bulkEntityObject.AddComponent<AudioSource>(),
                                                      SeaSpawnMaximumMetres, 0.85f);
-        StartCoroutine(LoadBulkFootsteps());
+        StartCoroutine(LoadBulkFootstepsCoroutine());
         bulkEntityActive         = true;
         bulkEvaScienceAwarded    = false;
         bulkSeismometerScienceAwarded = false;
@@ -639,7 +639,7 @@ public partial class EntityTracker : MonoBehaviour
         seaEntityObject.transform.position = (Vector3)spawn;
         seaGrowlAudio = ConfigureGroundAudioSource(seaEntityObject.AddComponent<AudioSource>(),
                                                   LaytheCreatureActivationMetres, 0.8f);
-        StartCoroutine(LoadSeaGrowl());
+        StartCoroutine(LoadSeaGrowlCoroutine());
         seaEntityActive = true;
         seaScienceAwarded = false;
         seaEntityChasing = false;

@@ -78,7 +78,7 @@ public partial class EntityTracker : MonoBehaviour
         bloopEntityObject.transform.position = targetSurfacePosition;
         bloopBurrowAudio = ConfigureGroundAudioSource(bloopEntityObject.AddComponent<AudioSource>(), 6000f, 0.90f);
         bloopBurrowAudio.loop = false;
-        StartCoroutine(LoadBloopBurrowSound());
+        StartCoroutine(LoadBloopBurrowSoundCoroutine());
         bloopEntityActive = true;
         bloopEntityChasing = false;
         bloopAnimationPhase = UnityEngine.Random.Range(0f, Mathf.PI * 2f);
@@ -484,7 +484,7 @@ public partial class EntityTracker : MonoBehaviour
         rakeBoneAnimation.Configure(rakeEntityObject);
         rakeChaseAudio = ConfigureGroundAudioSource(rakeEntityObject.AddComponent<AudioSource>(), 4000f, 1.00f);
         rakeChaseAudio.loop = true;
-        StartCoroutine(LoadRakeChaseSound());
+        StartCoroutine(LoadRakeChaseSoundCoroutine());
         rakeEntityActive = true;
         rakeEntityChasing = false;
         rakeEntityStandingDown = false;

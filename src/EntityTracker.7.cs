@@ -164,6 +164,14 @@ public partial class EntityTracker : MonoBehaviour {
             if (bloopEntityActive) bloopEncounterCooldownTimer = bloopEncounterCooldownSeconds;
         }
 
+        if (!tracking && !groundEntityActive && !bulkEntityActive
+            && !seaEntityActive && !bloopEntityActive && !rakeEntityActive
+            && rakeEncounterCooldownTimer <= 0f && IsEligibleForRakeEncounter(vessel)
+            && UnityEngine.Random.value <= Mathf.Clamp01(rakeEncounterChance)) {
+            SpawnRakeEntity();
+            if (rakeEntityActive) rakeEncounterCooldownTimer = rakeEncounterCooldownSeconds;
+        }
+
     }
 
     /// <summary>
@@ -432,9 +440,12 @@ public partial class EntityTracker : MonoBehaviour {
             }
 
             targetAudio.clip = www.GetAudioClip(false, false);
-            // Only the bulk entity source has a loaded flag. Other targets just receive the clip.
+            // Only the bulk entity source has a loaded flag. Other targets, such as the ground
+            // entity's spawn sound, play once their clip has loaded.
             if (ReferenceEquals(targetAudio, bulkFootstepsAudio))
                 bulkFootstepsLoaded = true;
+            else
+                targetAudio.Play();
         }
     }
 

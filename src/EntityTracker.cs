@@ -305,20 +305,20 @@ public partial class EntityTracker : MonoBehaviour
         if (ApplicationLauncher.Ready) AddToolbarButton();
         // The two flags pick the distant or nearby slot and the normal or interplanetary clip.
         // Each sound loads in its own coroutine, so they can finish in any order.
-        StartCoroutine(LoadEntitySound("DistantA120.mp3.mpeg", true, false));
-        StartCoroutine(LoadEntitySound("orin-ayo-made-with-Voicemod.mp3", true, true));
-        StartCoroutine(LoadEntitySound("NearbyA120.mp3.mpeg", false, false));
-        StartCoroutine(LoadEntitySound("radio-glitch-sound-(loud)-made-with-Voicemod.mp3", false, true));
-        StartCoroutine(LoadVisual());
-        StartCoroutine(LoadInterplanetaryVisual());
-        StartCoroutine(LoadEyeVisual("eye.png", false));
-        StartCoroutine(LoadEyeVisual("eye blink.png", true));
-        StartCoroutine(LoadEyeSound("alex_jauk-horrifying-entity-scream-216936.mp3", false));
-        StartCoroutine(LoadEyeSound("eye-chase.mp3", true));
-        StartCoroutine(LoadRandomHorrorSound());
-        StartCoroutine(LoadKerbinAmbientSound());
-        StartCoroutine(LoadLaytheAmbientSound());
-        StartCoroutine(LoadEveAmbientSound());
+        StartCoroutine(LoadSoundCoroutine(true, false, "DistantA120.mp3.mpeg"));
+        StartCoroutine(LoadSoundCoroutine(true, true, "orin-ayo-made-with-Voicemod.mp3"));
+        StartCoroutine(LoadSoundCoroutine(false, false, "NearbyA120.mp3.mpeg"));
+        StartCoroutine(LoadSoundCoroutine(false, true, "radio-glitch-sound-(loud)-made-with-Voicemod.mp3"));
+        StartCoroutine(LoadVisualTextureCoroutine());
+        StartCoroutine(LoadInterplanetaryVisualTextureCoroutine());
+        StartCoroutine(LoadEyeTextureCoroutine("eye.png", false));
+        StartCoroutine(LoadEyeTextureCoroutine("eye blink.png", true));
+        StartCoroutine(LoadEyeWarningSoundCoroutine(false, "alex_jauk-horrifying-entity-scream-216936.mp3"));
+        StartCoroutine(LoadEyeWarningSoundCoroutine(true, "eye-chase.mp3"));
+        StartCoroutine(LoadRandomHorrorSoundCoroutine());
+        StartCoroutine(LoadKerbinAmbientSoundCoroutine());
+        StartCoroutine(LoadLaytheAmbientSoundCoroutine());
+        StartCoroutine(LoadEveAmbientSoundCoroutine());
     }
 
     public void Update()
@@ -608,6 +608,7 @@ public partial class EntityTracker : MonoBehaviour
         if (groundEntityDebugRadar && laytheCreatureActive) DrawLaytheCreatureRadar();
         if (groundEntityDebugRadar && seaEntityActive) DrawSeaEntityRadar();
         if (groundEntityDebugRadar && bloopEntityActive) DrawBloopEntityRadar();
+        if (groundEntityDebugRadar && rakeEntityActive) DrawRakeEntityRadar();
         if (groundEntityDebugRadar) DrawSpawnDebugPanel();
         DrawSurvivalCountdown();
         if (eyeEntityActive)

@@ -48,7 +48,7 @@ namespace StandIn
         /// <summary>Adds the [KSPAddon] components of an assembly to those the scene loads create.</summary>
         public static void RegisterAddons(Assembly assembly)
         {
-            addonTypes.AddRange(assembly.GetTypes().Where(t => t.GetCustomAttribute<KSPAddon>() != null));
+            addonTypes.AddRange(assembly.GetTypes().Where(t => t.GetCustomAttribute<KSPAddon>() != null).Except(addonTypes).ToList());
         }
 
         public static void PressKey(KeyCode key) { pressed.Add(key); }
