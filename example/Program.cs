@@ -16,7 +16,7 @@ public class Host
 {
     readonly Dictionary<CelestialBody, Vector3d> systemPositions = new Dictionary<CelestialBody, Vector3d>();
     readonly List<GameObject> ownObjects = new List<GameObject>();
-    readonly Camera flightCamera, mapCamera;
+    readonly Camera mapCamera;
     int messagesShown, urlsShown;
     float cameraHeading;
 
@@ -29,8 +29,7 @@ public class Host
         KSPUtil.ApplicationRootPath = rootPath;
         Engine.RegisterAddons(typeof(EntityTracker).Assembly);
         CelestialBody kerbin = BuildSolarSystem();
-        flightCamera = Keep(new GameObject("FlightCamera")).AddComponent<Camera>();
-        FlightCamera.fetch = new FlightCamera { mainCamera = flightCamera };
+        FlightCamera.fetch = new FlightCamera();
         mapCamera = Keep(new GameObject("PlanetariumCamera")).AddComponent<Camera>();
         PlanetariumCamera.Camera = mapCamera;
         Music = Keep(new GameObject("MusicLogic")).AddComponent<AudioSource>();
@@ -131,6 +130,10 @@ public class Host
         }
         Vessel.crew.Add(new ProtoCrewMember { name = "Pilot", courage = 0.5f });
         FlightGlobals.SetActiveVessel(Vessel);
+        GameObject camera = new GameObject("FlightCamera");
+        camera.transform.SetParent(root.transform);
+        camera.transform.localPosition = new Vector3(0f, 2f, 0f);
+        FlightCamera.fetch.mainCamera = camera.AddComponent<Camera>();
         TurnCamera(cameraHeading);
     }
 
@@ -152,15 +155,11 @@ public class Host
         return new Vector3d(-Math.Sin(lat) * Math.Cos(lon), Math.Cos(lat), -Math.Sin(lat) * Math.Sin(lon));
     }
 
-    /// <summary>Points the flight camera, 2 m above the vessel, level at a compass heading.</summary>
+    /// <summary>Turns the flight camera, which rides 2 m above the vessel, level to a compass heading.</summary>
     public void TurnCamera(float heading)
     {
         cameraHeading = heading;
-        if (Vessel == null) return;
-        Vector3 up = Up(), north = North(), east = Vector3.Cross(up, north);
-        float radians = heading * Mathf.Deg2Rad;
-        flightCamera.transform.position = (Vector3)Vessel.GetWorldPos3D() + up * 2f;
-        flightCamera.transform.rotation = Quaternion.LookRotation(north * (float)Math.Cos(radians) + east * (float)Math.Sin(radians), up);
+        if (Vessel != null) FlightCamera.fetch.mainCamera.transform.localRotation = Quaternion.AngleAxis(heading, Vector3.up);
     }
 
     /// <summary>The compass heading from the vessel to a world position.</summary>
