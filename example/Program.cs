@@ -66,8 +66,8 @@ public class Host
     }
 
     /// <summary>Every body lies on the far side of its parent from the Sun, so longitude 0 is noon
-    /// and 180 is midnight. Ocean bodies have land (1 m up) on the night half and a sea down to
-    /// 1500 m on the day half; the others are flat land.</summary>
+    /// and 180 is midnight. Ocean bodies have a sea from longitude -60 to 60, 1500 m deep at 0, and
+    /// land 1 m up elsewhere; the others are flat land.</summary>
     CelestialBody Body(string name, double radius, double gravParameter, CelestialBody parent, double distance, bool ocean)
     {
         CelestialBody body = new CelestialBody
@@ -76,8 +76,8 @@ public class Host
             orbit = parent == null ? null : new Orbit { referenceBody = parent, semiMajorAxis = distance },
             terrainHeight = (latitude, longitude) =>
             {
-                double night = Math.Cos((longitude - 180) * Math.PI / 180);
-                return !ocean || night > 0 ? 1 : 1500 * night;
+                double sea = Math.Cos(longitude * Math.PI / 180) - 0.5;
+                return !ocean || sea < 0 ? 1 : -3000 * sea;
             }
         };
         systemPositions[body] = (parent == null ? Vector3d.zero : systemPositions[parent]) - new Vector3d(distance, 0, 0);

@@ -34,6 +34,7 @@ namespace StandIn
             createdOnce.Clear();
             pressed.Clear();
             pendingScene = null;
+            FrameSeconds = 0.02f;
             Time.time = Time.realtimeSinceStartup = Time.deltaTime = Time.unscaledDeltaTime = 0f;
             Time.timeScale = 1f;
             TimeWarp.CurrentRateIndex = 0;
