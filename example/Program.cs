@@ -197,7 +197,10 @@ public class Host
                     Gui.Click(rest);
                     return "";
                 case "toolbar":
-                    ApplicationLauncherButton button = ApplicationLauncher.Instance?.Buttons.FirstOrDefault();
+                    ApplicationLauncher.AppScenes here = HighLogic.LoadedScene == GameScenes.FLIGHT ? ApplicationLauncher.AppScenes.FLIGHT :
+                        HighLogic.LoadedScene == GameScenes.SPACECENTER ? ApplicationLauncher.AppScenes.SPACECENTER :
+                        HighLogic.LoadedScene == GameScenes.TRACKSTATION ? ApplicationLauncher.AppScenes.TRACKSTATION : 0;
+                    ApplicationLauncherButton button = ApplicationLauncher.Instance?.Buttons.FirstOrDefault(b => (b.scenes & here) != 0);
                     if (button == null) return "no toolbar button";
                     button.Click();
                     return "";

@@ -65,5 +65,16 @@ public sealed class Session : IDisposable
         return false;
     }
 
+    /// <summary>Clicks a spawn button, a frame apart, until the toolbar panel shows the status.</summary>
+    public bool SpawnUntil(string button, string status, int tries = 300)
+    {
+        for (int i = 0; i < tries; i++)
+        {
+            Do("click " + button, "run 0.04");
+            if (Gui.Contains(status)) return true;
+        }
+        return false;
+    }
+
     public void Dispose() { Directory.Delete(Root, true); }
 }
