@@ -63,7 +63,7 @@ public class JobTests
         using Session game = new Session(Quiet).Fly(KerbinNight);
         Assert.True(game.RunUntil(() => { game.Do("click Spawn ground entity 200 m ahead", "run 0.1"); return game.Gui.Contains("GROUND: CHASING"); }, 1));
         Assert.Contains("playing: horror-thump-made-with-Voicemod.mp3", game.Do("status"));
-        Assert.True(game.RunUntil(() => game.Host.Vessel.parts.Count == 0, 15));
+        Assert.InRange(game.RangeWhenCaught(15), 1, 2);
         game.Do("run 0.1");
         Assert.Contains("GROUND: NONE", game.Gui);
     }
@@ -74,7 +74,7 @@ public class JobTests
         using Session game = new Session(Quiet).Fly("Eve LANDED 1 0 180");
         game.Do("click Spawn Moho/Eve entity 200 m ahead", "run 0.1");
         Assert.Contains("MOHO/EVE: CHASING", game.Gui);
-        Assert.True(game.RunUntil(() => game.Host.Vessel.parts.Count == 0, 10));
+        Assert.InRange(game.RangeWhenCaught(10), 7, 8);
     }
 
     [Fact]
@@ -83,7 +83,7 @@ public class JobTests
         using Session game = new Session(Quiet).Fly("Eve SPLASHED -5 0 0");
         game.Do("click Spawn Eve sea entity 200 m ahead", "run 0.1");
         Assert.Contains("EVE OCEAN: CHASING", game.Gui);
-        Assert.True(game.RunUntil(() => game.Host.Vessel.parts.Count == 0, 10));
+        Assert.InRange(game.RangeWhenCaught(10), 17, 18);
     }
 
     [Fact]
@@ -93,7 +93,7 @@ public class JobTests
         game.Do("click Spawn Laythe Bloop 200 m ahead", "run 0.1");
         Assert.Contains("LAYTHE BLOOP: CHASING", game.Gui);
         Assert.Contains("playing: earth-leviathan-burrow-1-made-with-Voicemod.mp3", game.Do("status"));
-        Assert.True(game.RunUntil(() => game.Host.Vessel.parts.Count == 0, 10));
+        Assert.InRange(game.RangeWhenCaught(10), 119, 120);
     }
 
     [Fact]
@@ -103,8 +103,10 @@ public class JobTests
             .Fly("Tylo LANDED 1 0 180");
         game.Do("run 1.1");
         Assert.Contains("-- RAKE DEBUG RADAR --", game.Gui);
-        game.Do("click Debug: teleport to active monster");
-        Assert.True(game.RunUntil(() => game.Host.Vessel.parts.Count == 0, 2));
+        game.PlaceNear("EntityTracker_Rake", 0.2, facing: false);
+        game.Do("run 1");
+        Assert.Contains("playing: entity-chase-sound-1-(loud-ver)-made-with-Voicemod.mp3", game.Do("status"));
+        Assert.InRange(game.RangeWhenCaught(60), 7, 8);
     }
 
     [Fact]

@@ -293,11 +293,7 @@ public class CreatureTests
         using Session game = new Session("rakeEncounterChance = 1", "baseEncounterChance = 0", "randomCheckSeconds = 1")
             .Fly("Tylo LANDED 1 0 180");
         game.Do("run 1.1");
-        CelestialBody tylo = game.Host.Vessel.mainBody;
-        Vector3 rake = game.Find("EntityTracker_Rake").transform.position;
-        game.Do(string.Format(System.Globalization.CultureInfo.InvariantCulture, "vessel Tylo LANDED 1 {0} {1}",
-            tylo.GetLatitude(rake), tylo.GetLongitude(rake) + 0.2), "run 0.1");
-        game.Host.TurnCamera(game.Host.HeadingTo(game.Find("EntityTracker_Rake").transform.position));
+        game.PlaceNear("EntityTracker_Rake", 0.2, facing: true);
         game.Do("run 0.5");
         double seen = game.DistanceTo("EntityTracker_Rake");
         Transform bone = game.Find("EntityTracker_Rake").transform.GetComponentsInChildren<SkinnedMeshRenderer>(true)[0].bones[0];
@@ -311,23 +307,6 @@ public class CreatureTests
         game.Do("run 30");
         Assert.Null(game.Find("EntityTracker_Rake"));
         Assert.Equal(3, game.Host.Vessel.parts.Count);
-    }
-
-    [Fact]
-    public void UnseenRakeClosesInWithItsChaseMusic()
-    {
-        using Session game = new Session("rakeEncounterChance = 1", "baseEncounterChance = 0", "randomCheckSeconds = 1")
-            .Fly("Tylo LANDED 1 0 180");
-        game.Do("run 1.1");
-        CelestialBody tylo = game.Host.Vessel.mainBody;
-        Vector3 rake = game.Find("EntityTracker_Rake").transform.position;
-        game.Do(string.Format(System.Globalization.CultureInfo.InvariantCulture, "vessel Tylo LANDED 1 {0} {1}",
-            tylo.GetLatitude(rake), tylo.GetLongitude(rake) + 0.2), "run 0.1");
-        game.Host.TurnCamera(game.Host.HeadingTo(game.Find("EntityTracker_Rake").transform.position) + 180);
-        double start = game.DistanceTo("EntityTracker_Rake");
-        game.Do("run 1");
-        Assert.True(game.DistanceTo("EntityTracker_Rake") < start - 40);
-        Assert.Contains("playing: entity-chase-sound-1-(loud-ver)-made-with-Voicemod.mp3", game.Do("status"));
     }
 
     [Fact]

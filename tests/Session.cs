@@ -65,6 +65,31 @@ public sealed class Session : IDisposable
         return false;
     }
 
+    /// <summary>Runs until the vessel has lost its parts; returns the radar's last range before that, in metres.</summary>
+    public double RangeWhenCaught(float seconds)
+    {
+        double range = double.NaN;
+        RunUntil(() =>
+        {
+            if (Host.Vessel.parts.Count == 0) return true;
+            string line = StandIn.Gui.LastPass.LastOrDefault(l => l.StartsWith("RANGE "));
+            if (line != null) range = double.Parse(line.Split(' ')[1], System.Globalization.CultureInfo.InvariantCulture) * (line.EndsWith("km") ? 1000 : 1);
+            return false;
+        }, seconds);
+        Assert.Empty(Host.Vessel.parts);
+        return range;
+    }
+
+    /// <summary>Places the vessel on the body a little east of an entity, the camera turned toward it or away.</summary>
+    public void PlaceNear(string entity, double degreesEast, bool facing)
+    {
+        CelestialBody body = Host.Vessel.mainBody;
+        Vector3 position = Find(entity).transform.position;
+        Do(string.Format(System.Globalization.CultureInfo.InvariantCulture, "vessel {0} LANDED 1 {1} {2}",
+            body.bodyName, body.GetLatitude(position), body.GetLongitude(position) + degreesEast), "run 0.02");
+        Host.TurnCamera(Host.HeadingTo(Find(entity).transform.position) + (facing ? 0 : 180));
+    }
+
     /// <summary>Clicks a spawn button, a frame apart, until the toolbar panel shows the status.</summary>
     public bool SpawnUntil(string button, string status, int tries = 300)
     {
