@@ -23,7 +23,7 @@ namespace KSP.UI.Screens
     public class ApplicationLauncher
     {
         [System.Flags]
-        public enum AppScenes { NEVER = 0, SPACECENTER = 1, FLIGHT = 2, MAPVIEW = 4, TRACKSTATION = 8 }
+        public enum AppScenes { NEVER = 0, SPACECENTER = 1, FLIGHT = 2, TRACKSTATION = 4 }
 
         public static bool Ready;
         public static ApplicationLauncher Instance;

@@ -247,7 +247,7 @@ namespace UnityEngine
         public float speed = 1f;
     }
 
-    public enum WrapMode { Default, Once, Loop }
+    public enum WrapMode { Default, Loop }
 
     public class AnimationState
     {

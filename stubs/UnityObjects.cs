@@ -45,7 +45,6 @@ namespace UnityEngine
         internal bool asset;
         public int layer;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;

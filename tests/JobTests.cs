@@ -156,17 +156,6 @@ public class JobTests
     }
 
     [Fact]
-    public void Job13_HorrorEventMutesTheMusicThenRestoresIt()
-    {
-        using Session game = new Session(Quiet).Fly(KerbinNight);
-        StandIn.Engine.FrameSeconds = 0.1f;
-        Assert.True(game.RunUntil(() => game.Host.Music.volume == 0f, 6000));
-        Assert.Contains("playing: williams-horror-made-with-Voicemod.mp3", game.Do("status"));
-        game.Do("run 1.2");
-        Assert.Equal(0.6f, game.Host.Music.volume);
-    }
-
-    [Fact]
     public void Job14_DebugToolsShowRadarEligibilityFogAndTeleport()
     {
         using Session game = new Session(Quiet).Fly(KerbinNight);

@@ -335,8 +335,19 @@ public class CreatureTests
     }
 }
 
-public class ScienceAndWelcomeTests
+public class ScienceWelcomeAndAtmosphereTests
 {
+    [Fact]
+    public void RandomHorrorEventMutesTheMusicThenRestoresIt()
+    {
+        using Session game = new Session("randomEncounters = false").Fly("Kerbin LANDED 1 0 180");
+        StandIn.Engine.FrameSeconds = 0.1f;
+        Assert.True(game.RunUntil(() => game.Host.Music.volume == 0f, 6000));
+        Assert.Contains("playing: williams-horror-made-with-Voicemod.mp3", game.Do("status"));
+        game.Do("run 1.2");
+        Assert.Equal(0.6f, game.Host.Music.volume);
+    }
+
     [Fact]
     public void ReportsFollowTheEncounterPriorityAndSeismicScansCountOnlyForMohoEve()
     {
