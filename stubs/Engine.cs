@@ -129,7 +129,9 @@ namespace StandIn
                         BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
                 messages[(type, message)] = method;
             }
-            method?.Invoke(behaviour, null);
+            // As in the engine, an exception in one component is logged and the frame goes on.
+            try { method?.Invoke(behaviour, null); }
+            catch (TargetInvocationException e) { Debug.LogError(e.InnerException); }
         }
 
         internal static void Awake(MonoBehaviour behaviour)
