@@ -61,10 +61,9 @@ namespace StandIn
         internal static IEnumerable<GameObject> SceneObjects() => AllObjects().Where(o => !o.asset);
 
         /// <summary>Marks an object and its children as a loaded asset: kept out of the scene.</summary>
-        public static GameObject MakeAsset(GameObject gameObject)
+        internal static void MakeAsset(GameObject gameObject)
         {
             foreach (Transform t in gameObject.GetComponentsInChildren<Transform>(true)) t.gameObject.asset = true;
-            return gameObject;
         }
 
         /// <summary>Runs frames for the given time.</summary>
