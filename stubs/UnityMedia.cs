@@ -185,7 +185,7 @@ namespace UnityEngine
             get { return shared.Length > 0 ? shared[0] : null; }
             set { shared = new[] { value }; }
         }
-        public Material[] materials { get { return (Material[])shared.Clone(); } set { shared = (Material[])value.Clone(); } }
+        public Material[] materials => (Material[])shared.Clone();
     }
 
     public class MeshRenderer : Renderer { }
