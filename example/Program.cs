@@ -222,6 +222,10 @@ public class Host
                     return "";
                 case "status":
                     return Status();
+                case "quit":
+                    // As when the game quits: the scene's objects go, kept ones too, and their OnDestroy runs.
+                    foreach (GameObject root in SceneRoots.ToList()) Object.Destroy(root);
+                    return "";
                 default:
                     return "unknown command: " + words[0];
             }
@@ -253,13 +257,16 @@ public class Host
         {
             KerbalEVA eva = vessel.parts.Select(p => p.FindModuleImplementing<KerbalEVA>()).FirstOrDefault(m => m != null);
             lines.Add(string.Format(CultureInfo.InvariantCulture,
-                "vessel {0} {1} altitude {2:F0} m, latitude {3:F2}, longitude {4:F2}, parts {5}, crew courage {6}{7}",
+                "vessel {0} {1} altitude {2:F0} m, latitude {3:F2}, longitude {4:F2}, parts {5}, crew courage {6}{7}, expressions {8}",
                 vessel.mainBody.bodyName, vessel.situation, vessel.altitude, vessel.latitude, vessel.longitude, vessel.parts.Count,
                 string.Join(" ", vessel.crew.Select(c => c.courage.ToString("F2", CultureInfo.InvariantCulture))),
-                eva == null ? "" : string.Format(CultureInfo.InvariantCulture, ", eva run speed {0:F2}", eva.RunSpeed)));
+                eva == null ? "" : string.Format(CultureInfo.InvariantCulture, ", eva run speed {0:F2}", eva.RunSpeed),
+                string.Join(" ", vessel.GetComponentsInChildren<kerbalExpressionSystem>(true).Select(e =>
+                    string.Format(CultureInfo.InvariantCulture, "{0:F2}/{1:F2}", e.PanicLevel, e.FearFactor)))));
         }
         lines.Add(string.Format(CultureInfo.InvariantCulture, "science {0:F0}, music volume {1:F2}",
             ResearchAndDevelopment.Instance.Science, Music.volume));
+        lines.Add("fog " + (RenderSettings.fog ? "on" : "off"));
         lines.AddRange(ScreenMessages.Posted.Skip(messagesShown).Select(m => "message: " + m.Replace("\n", " / ")));
         messagesShown = ScreenMessages.Posted.Count;
         lines.AddRange(Application.OpenedUrls.Skip(urlsShown).Select(u => "url: " + u));

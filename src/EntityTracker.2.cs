@@ -47,6 +47,7 @@ public partial class EntityTracker : MonoBehaviour
         GUILayout.Label("MOHO/EVE: " + bulkEntityStatus);
         GUILayout.Label("EVE OCEAN: " + seaEntityStatus);
         GUILayout.Label("LAYTHE BLOOP: " + bloopEntityStatus);
+        GUILayout.Label("RAKE: " + rakeEntityStatus);
         GUILayout.Label("JOOL EYE: " + (eyeEntityActive ? (eyeEntityChasing ? "CHASING" : "WATCHING") : "NONE"));
         // The credit buttons sit outside the debug block, so every player sees them.
         if (GUILayout.Button("Sea monster model credit: model_artist_one")) Application.OpenURL("https://sketchfab.com/model_artist_one");

@@ -308,6 +308,9 @@ public class kerbalExpressionSystem : MonoBehaviour
 #pragma warning restore CS0169, CS0649
     public float PanicLevel => panicLevel;
     public float FearFactor => fearFactor;
+
+    // The game's expression system sets its levels every frame: calm here, unless the add-on forces them after.
+    void Update() { panicLevel = fearFactor = 0f; }
 }
 
 public class Vessel : MonoBehaviour

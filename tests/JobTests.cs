@@ -103,6 +103,7 @@ public class JobTests
             .Fly("Tylo LANDED 1 0 180");
         game.Do("run 1.1");
         Assert.Contains("-- RAKE DEBUG RADAR --", game.Gui);
+        Assert.Contains("RAKE: CHASING", game.Gui);
         game.PlaceNear("EntityTracker_Rake", 0.2, facing: false);
         game.Do("run 1");
         Assert.Contains("playing: entity-chase-sound-1-(loud-ver)-made-with-Voicemod.mp3", game.Do("status"));
