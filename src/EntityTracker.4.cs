@@ -59,6 +59,7 @@ public partial class EntityTracker : MonoBehaviour
         // each frame.
         bulkEntityRelativePosition = spawn - bulkEntityBody.position;
         bulkEntityObject.transform.position = spawn;
+        bulkEntityFacing = bulkEntityObject.transform.rotation;
         bulkEntityBoneAnimation = bulkEntityObject.AddComponent<BulkEntityBoneAnimation>();
         bulkEntityBoneAnimation.Configure(bulkEntityObject);
         bulkFootstepsAudio = ConfigureGroundAudioSource(bulkEntityObject.AddComponent<AudioSource>(),
@@ -295,8 +296,9 @@ public partial class EntityTracker : MonoBehaviour
         // Keep the entity outward along the body's radius and facing the vessel.
         Vector3d bulkEntityUp = (entityWorld - bulkEntityBody.position).normalized;
         float chaseToeHeight = 0f;
-        // Keeps the previous facing when no valid ground-plane direction exists this frame.
-        Quaternion faceTarget = bulkEntityObject.transform.rotation;
+        // Keeps the previous facing, without its sway, when no valid ground-plane direction exists
+        // this frame.
+        Quaternion faceTarget = bulkEntityFacing;
         if (grounded && toVessel.sqrMagnitude > 0.01)
         {
             // While retreating the model faces away from the vessel, along its direction of
@@ -310,6 +312,7 @@ public partial class EntityTracker : MonoBehaviour
                     // The model faces opposite the forward axis.
                     Quaternion.Euler(0f, 180f, 0f);
         }
+        bulkEntityFacing = faceTarget;
 
         bool bulkChaseMotion = bulkEntityChasing && !bulkEntityStandingDown && !bulkEntityRetreating;
         if (bulkChaseMotion)

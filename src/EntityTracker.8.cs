@@ -179,9 +179,10 @@ public partial class EntityTracker : MonoBehaviour
 
             visualTexture.LoadImage(www.bytes, false);
 
-            // The same image bytes also overwrite the interplanetary texture when one exists, so
-            // both textures show this file afterwards.
-            interplanetaryVisualTexture?.LoadImage(www.bytes, false);
+            // The interplanetary texture, when one exists, takes the same bytes only when they are
+            // the interplanetary image, so a normal load never replaces it.
+            if (filename == InterplanetaryVisualFileName)
+                interplanetaryVisualTexture?.LoadImage(www.bytes, false);
         }
     }
 

@@ -143,6 +143,7 @@ public partial class EntityTracker : MonoBehaviour
     float bulkWithdrawalTimer;
     float bulkEncounterCooldownTimer;
     float bulkChaseAnimationPhase;
+    Quaternion bulkEntityFacing;
 
     float laytheCreatureEncounterCooldownTimer;
     GameObject laytheCreatureObject;

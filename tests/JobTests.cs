@@ -74,6 +74,12 @@ public class JobTests
         using Session game = new Session(Quiet).Fly("Eve LANDED 1 0 180");
         game.Do("click Spawn Moho/Eve entity 200 m ahead", "run 0.1");
         Assert.Contains("MOHO/EVE: CHASING", game.Gui);
+        Transform entity = game.Find("EntityTracker_MohoEveEntity").transform;
+        Quaternion facing = entity.rotation;
+        game.Do("vessel Eve FLYING 50 0 180");
+        Assert.False(game.RunUntil(() => Quaternion.Angle(entity.rotation, facing) > 10f, 10));
+        Assert.Contains("MOHO/EVE: CANNOT REACH", game.Gui);
+        game.Do("vessel Eve LANDED 1 0 180");
         Assert.InRange(game.RangeWhenCaught(10), 7, 8);
     }
 
